@@ -173,9 +173,9 @@ namespace BTFix
                 info.FileName = "ibtsiva.exe";
                 info.Arguments = "-install";
                 p1.StartInfo = info;
-                // The install, and the service start that follows it, are launched without waiting
-                // on the previous process, so sc.exe may run before installation completes.
+                // The install must finish before sc.exe starts the service it installs.
                 p1.Start();
+                p1.WaitForExit();
                 Process p2 = new Process();
                 ProcessStartInfo info2 = new ProcessStartInfo();
                 info2.WindowStyle = ProcessWindowStyle.Hidden;
