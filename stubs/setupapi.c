@@ -16,7 +16,6 @@
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
-#define DIGCF_ALLCLASSES 4
 #define SPDRP_HARDWAREID 1
 #define REG_MULTI_SZ 7
 #define INVALID_HANDLE_VALUE ((void *)-1)
@@ -49,7 +48,7 @@ int SetupDiDestroyDeviceInfoList(device_set *set)
     return 1;
 }
 
-/* Reads the device list; without DIGCF_ALLCLASSES only the devices of the given class are kept. */
+/* Reads the whole device list, as BTFix asks with DIGCF_ALLCLASSES. */
 void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, void *parent, uint32_t flags)
 {
     const char *path = getenv("SETUPAPI_DEVICES");
@@ -72,7 +71,6 @@ void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, vo
             bad = 1;
             break;
         }
-        if (!(flags & DIGCF_ALLCLASSES) && memcmp(g, classGuid, sizeof *g) != 0) continue;
         if (line[end] != '\0' && line[end + 1] != '\0') d.ids = strdup(line + end + 1);
         set->devices = realloc(set->devices, (set->count + 1) * sizeof *set->devices);
         set->devices[set->count++] = d;
