@@ -270,9 +270,15 @@ namespace BTFix
                 uint bufferSize = 512;
                 propValue = Marshal.AllocHGlobal((int)bufferSize);
                 uint ret = 0;
-                // The buffer is a fixed 512 bytes; RequiredSize comes back as the full size
-                // needed, so a larger property would make the copy below read past the allocation.
+                // The buffer starts at 512 bytes; RequiredSize comes back as the full size needed, so
+                // a larger property gets a buffer of that size and is read again.
                 SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out regDataType, propValue, bufferSize, ref ret);
+                if (ret > bufferSize)
+                {
+                    bufferSize = ret;
+                    propValue = Marshal.ReAllocHGlobal(propValue, (IntPtr)bufferSize);
+                    SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out regDataType, propValue, bufferSize, ref ret);
+                }
                 byte[] value = new byte[ret];
                 Marshal.Copy(propValue, value, 0, (int)ret);
                 // The error is read after Marshal.Copy, which relies on that copy leaving the last

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -35,13 +36,17 @@ namespace BTFix.Tests
             }
         }
 
-        [Fact]
-        public void IntelAdapterGetsItsServiceRemovedReinstalledAndStarted()
+        [Theory]
+        [InlineData(0)]
+        // Enough further ids that the list needs more than 512 bytes.
+        [InlineData(10)]
+        public void IntelAdapterGetsItsServiceRemovedReinstalledAndStarted(int furtherIds)
         {
             var (exitCode, directory) = Run(
                 Usb + @" USB\VID_8087&PID_0A2A",
                 Bluetooth,
-                Bluetooth + @" USB\VID_8087&PID_0A2A&REV_0001;USB\VID_8087&PID_0A2A");
+                Bluetooth + @" USB\VID_8087&PID_0A2A&REV_0001;USB\VID_8087&PID_0A2A"
+                    + string.Concat(Enumerable.Repeat(@";USB\Class_E0&SubClass_01&Prot_01", furtherIds)));
 
             Assert.Equal(0, exitCode);
             // The program does not wait for sc.exe.
