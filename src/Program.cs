@@ -193,7 +193,7 @@ namespace BTFix
         const int DN_PRIVATE_PROBLEM =  0x00008000;
         const int DN_STARTED = 0x00000008;
         /// <summary>
-        /// These status codes are not referenced by the shown code.
+        /// Device status codes; nothing in this program uses them.
         /// </summary>
         const int DeviceFailed = 0;
         const int DeviceDisabled = 1;
